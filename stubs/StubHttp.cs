@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace Stubs
 {
-    public class StubRequest
+    internal class StubRequest
     {
         public string Method, Path, Query = "";
         public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -31,7 +31,7 @@ namespace Stubs
         }
     }
 
-    public class StubResponse
+    internal class StubResponse
     {
         public int Status = 200;
         public string Type = "text/plain; charset=utf-8";
@@ -39,7 +39,7 @@ namespace Stubs
         public StubResponse(int status, string type, string body) { Status = status; Type = type; Body = Encoding.UTF8.GetBytes(body); }
     }
 
-    public static class StubHttp
+    internal static class StubHttp
     {
         /// <summary>Answers every request on 127.0.0.1:port with handle, until the process ends.</summary>
         public static void Serve(int port, Func<StubRequest, StubResponse> handle)

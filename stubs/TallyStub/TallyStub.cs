@@ -17,18 +17,16 @@ namespace Stubs
 {
     public static class TallyStub
     {
-        static string dataPath;
-
         public static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 9000;
-            dataPath = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "company.xml");
+            string dataPath = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "company.xml");
             Console.WriteLine("Tally stand-in on 127.0.0.1:" + port + ", data " + dataPath);
-            StubHttp.Serve(port, r => new StubResponse(200, "text/xml; charset=utf-8", Answer(Encoding.UTF8.GetString(r.Body))));
+            StubHttp.Serve(port, r => new StubResponse(200, "text/xml; charset=utf-8", Answer(dataPath, Encoding.UTF8.GetString(r.Body))));
         }
 
         /// <summary>One request: a Data export runs the named report, a Collection export returns the objects.</summary>
-        public static string Answer(string request)
+        public static string Answer(string dataPath, string request)
         {
             XElement data = XDocument.Load(dataPath).Root;
             XElement req = XElement.Parse(request);

@@ -13,32 +13,41 @@ using System.Web.Script.Serialization;
 
 namespace Stubs
 {
-    public static class WebStub
+    public class WebStub
     {
         class Account { public string Email, Password, Name; public List<Company> Companies = new List<Company>(); }
         class Company { public string Key, Name, Protect, Id, Synced, LinkKey; public byte[] Page; public int Vouchers; }
 
         static readonly JavaScriptSerializer Js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        static readonly List<Account> accounts = new List<Account>();
-        static readonly Dictionary<string, Account> tokens = new Dictionary<string, Account>();
-        static readonly object gate = new object();
-        static int max;
+        readonly List<Account> accounts = new List<Account>();
+        readonly Dictionary<string, Account> tokens = new Dictionary<string, Account>();
+        readonly int max;
 
-        public static void Main(string[] args)
+        public WebStub(int max, string usersPath)
         {
-            int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
-            max = args.Length > 1 ? int.Parse(args[1]) : 2;
-            string users = args.Length > 2 ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.txt");
-            foreach (string ln in File.ReadAllLines(users))
+            this.max = max;
+            foreach (string ln in File.ReadAllLines(usersPath))
             {
                 string[] f = ln.Split('\t');
                 if (!ln.StartsWith("#") && f.Length >= 3) accounts.Add(new Account { Email = f[0].Trim(), Password = f[1], Name = f[2].Trim() });
             }
-            Console.WriteLine("ZALTAVIO web service stand-in on http://127.0.0.1:" + port + "/, " + accounts.Count + " accounts, max " + max + " companies");
-            StubHttp.Serve(port, r => { lock (gate) return Handle(r); });
         }
 
-        static StubResponse Handle(StubRequest r)
+        public static void Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
+            WebStub web = new WebStub(args.Length > 1 ? int.Parse(args[1]) : 2, args.Length > 2 ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.txt"));
+            Console.WriteLine("ZALTAVIO web service stand-in on http://127.0.0.1:" + port + "/, " + web.accounts.Count + " accounts, max " + web.max + " companies");
+            StubHttp.Serve(port, web.Handle);
+        }
+
+        /// <summary>One request, answered under a lock so the accounts change one request at a time.</summary>
+        StubResponse Handle(StubRequest r)
+        {
+            lock (accounts) return Answer(r);
+        }
+
+        StubResponse Answer(StubRequest r)
         {
             string self = "http://" + r.Header("Host");
             if (r.Path.StartsWith("/v/"))
@@ -92,7 +101,7 @@ namespace Stubs
         }
 
         /// <summary>The account's companies online, its max and its plan.</summary>
-        static Dictionary<string, object> Status(Account a, string self)
+        Dictionary<string, object> Status(Account a, string self)
         {
             List<object> list = new List<object>();
             foreach (Company c in a.Companies) list.Add(Row(c, self));
