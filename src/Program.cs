@@ -172,9 +172,9 @@ namespace Zaltavio
                         if (s == null) continue;
                         s.CopyTo(ms);
                         var path = TdlPath(name); var bytes = ms.ToArray();
-                        // Only a length difference triggers a rewrite, so a changed add-on of the
-                        // same size is not written.
-                        if (!File.Exists(path) || new FileInfo(path).Length != bytes.Length) File.WriteAllBytes(path, bytes);
+                        // The full byte compare catches a changed add-on of the same size, which
+                        // the length check alone misses.
+                        if (!File.Exists(path) || new FileInfo(path).Length != bytes.Length || !SyncService.Same(File.ReadAllBytes(path), bytes)) File.WriteAllBytes(path, bytes);
                     }
                 }
                 catch { }

@@ -64,7 +64,7 @@ namespace Zaltavio
             }
             return path;
         }
-        static bool Same(byte[] a, byte[] b)
+        internal static bool Same(byte[] a, byte[] b)
         {
             if (a.Length != b.Length) return false;
             for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
