@@ -241,7 +241,7 @@ namespace Zaltavio
             Controls.Add(new Label { Text = "Add ZALTAVIO Online to Tally (one time)", Font = Theme.F(12.5f, FontStyle.Bold), ForeColor = Theme.Ink, Location = new Point(24, 18), AutoSize = true });
             Controls.Add(new Label
             {
-                Location = new Point(24, 54), Size = new Size(512, 220), ForeColor = Theme.Text,
+                Location = new Point(24, 54), Size = new Size(512, 220), ForeColor = Theme.Text, UseMnemonic = false,
                 Text = "1.  In TallyPrime press  F1 (Help)  →  TDLs & Add-Ons  →  F4 Manage Local TDLs.\n" +
                        "2.  Set  Load TDL files on startup  to  Yes.\n" +
                        "3.  In  List of TDL files to preload,  paste the path below (Ctrl+V) and press Enter, then save (Ctrl+A).\n" +
