@@ -31,7 +31,7 @@ namespace Zaltavio
             string tdl = Report("ZltCompanies", "ZltC", Collection("ZltCompanyColl", "Company", null) +
                 Part("ZltC", "C", "ZltCompanyColl", null, "$Name", "$BooksFrom", "$StartingFrom", "$Guid", "$AltVchID", "$AltMstID", "$Name = ##SVCurrentCompany"));
             List<string[]> open = new List<string[]>();
-            foreach (string[] r in TallyKit.ParseRows(Post(Envelope("ZltCompanies", null, tdl)))) if (r[0] == "C" && r[1] != "") open.Add(r);
+            foreach (string[] r in TallyKit.ParseRows(Post(Envelope("Data", "ZltCompanies", null, tdl)))) if (r[0] == "C" && r[1] != "") open.Add(r);
             if (open.Count == 0) throw new TallyException("No company is open in Tally. Open your company in TallyPrime, then try again.");
             string[] pick = null;
             foreach (string[] r in open)
@@ -77,12 +77,12 @@ namespace Zaltavio
                     Part("ZltB", "B", "BillAllocations", null, "$Name", "$BillType", "$Amount", "$BillCreditPeriod", "$$IsDr:$Amount") +
                     Part("ZltI", "I", "AllInventoryEntries", null, "$StockItemName", "$ActualQty", "$Rate", "$Amount", "$IsDeemedPositive", "$BilledQty"));
                 long top;
-                Dictionary<long, string> fresh = TallyKit.BuildVouchers(TallyKit.ParseRows(Post(Envelope("ZltVouchers", company.Name, vch))), out top);
+                Dictionary<long, string> fresh = TallyKit.BuildVouchers(TallyKit.ParseRows(Post(Envelope("Data", "ZltVouchers", company.Name, vch))), out top);
                 foreach (KeyValuePair<long, string> kv in fresh) store[kv.Key] = kv.Value;
                 if (top > maxAlter) maxAlter = top;
                 // Vouchers deleted in Tally are the stored ids that Tally no longer has.
                 string ids = Report("ZltVoucherIds", "ZltM", Collection("ZltAllVch", "Voucher", null) + Part("ZltM", "M", "ZltAllVch", null, "$MasterID"));
-                HashSet<long> still = TallyKit.IdSet(TallyKit.ParseRows(Post(Envelope("ZltVoucherIds", company.Name, ids))));
+                HashSet<long> still = TallyKit.IdSet(TallyKit.ParseRows(Post(Envelope("Data", "ZltVoucherIds", company.Name, ids))));
                 int gone = 0;
                 foreach (long id in new List<long>(store.Keys)) if (!still.Contains(id)) { store.Remove(id); gone++; }
                 TallyKit.WriteVoucherStore(storePath, store);
@@ -116,11 +116,11 @@ namespace Zaltavio
                 Part("ZltL", "L", "ZltLedgerColl", "ZltO", "$Name", "$Parent", "$OpeningBalance", "$$IsDr:$OpeningBalance") +
                 Part("ZltO", "O", "BillAllocations", null, "$Name", "$BillDate", "$OpeningBalance", "$$IsDr:$OpeningBalance") +
                 Part("ZltS", "S", "ZltItemColl", null, "$Name", "$BaseUnits", "$OpeningBalance", "$OpeningValue"));
-            List<string[]> rows = TallyKit.ParseRows(Post(Envelope("ZltMasters", company, tdl)));
+            List<string[]> rows = TallyKit.ParseRows(Post(Envelope("Data", "ZltMasters", company, tdl)));
             TallyKit.FixSign(rows, "L", 3, 4);
             TallyKit.FixSign(rows, "O", 3, 4);
-            string ledgers = Post(Envelope("ZltLedgerObjs", company, Collection("ZltLedgerObjs", "Ledger", null)), "Collection");
-            string items = Post(Envelope("ZltItemObjs", company, Collection("ZltItemObjs", "StockItem", null)), "Collection");
+            string ledgers = Post(Envelope("Collection", "ZltLedgerObjs", company, Collection("ZltLedgerObjs", "Ledger", null)));
+            string items = Post(Envelope("Collection", "ZltItemObjs", company, Collection("ZltItemObjs", "StockItem", null)));
             return "{\"groups\":" + TallyKit.RowsJson(rows, "G", "ss") +
                 ",\"ledgers\":" + TallyKit.RowsJson(rows, "L", "ssn") +
                 ",\"bills\":" + TallyKit.ChildRowsJson(rows, "L", "O", "sdn") +
@@ -140,12 +140,9 @@ namespace Zaltavio
 
         // --- the XML requests ---
 
-        string Post(string xml) { return Post(xml, null); }
-
-        /// <summary>Sends one request; the envelope's TYPE is Data unless a collection export is asked for.</summary>
-        string Post(string xml, string type)
+        /// <summary>Sends one request; Tally's LINEERROR answer becomes a TallyException.</summary>
+        string Post(string xml)
         {
-            if (type != null) xml = xml.Replace("<TYPE>Data</TYPE>", "<TYPE>" + type + "</TYPE>");
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://" + host + ":" + port + "/");
             req.Method = "POST";
             req.ContentType = "text/xml; charset=utf-8";
@@ -165,9 +162,10 @@ namespace Zaltavio
             return text;
         }
 
-        static string Envelope(string id, string company, string tdl)
+        /// <summary>An export request: type Data runs the report id, type Collection returns the collection id's objects.</summary>
+        static string Envelope(string type, string id, string company, string tdl)
         {
-            return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Data</TYPE><ID>" + id + "</ID></HEADER>" +
+            return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>" + type + "</TYPE><ID>" + id + "</ID></HEADER>" +
                 "<BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT>" +
                 (company == null ? "" : "<SVCURRENTCOMPANY>" + Esc(company) + "</SVCURRENTCOMPANY>") +
                 "</STATICVARIABLES><TDL><TDLMESSAGE>" + tdl + "</TDLMESSAGE></TDL></DESC></BODY></ENVELOPE>";
