@@ -53,3 +53,38 @@ public class FormsTests
         Assert.True(File.Exists(Path.Combine(AppConfig.Dir, "app.json")));
     }
 }
+
+public class MainFormTests
+{
+    static string Wait(Control root, Func<Control, bool> which, Func<string, bool> done)
+    {
+        for (int i = 0; i < 300; i++)
+        {
+            Application.DoEvents();
+            Control c = All(root).FirstOrDefault(which);
+            if (c != null && done(c.Text)) return c.Text;
+            System.Threading.Thread.Sleep(50);
+        }
+        return null;
+    }
+
+    static System.Collections.Generic.IEnumerable<Control> All(Control c)
+    {
+        foreach (Control k in c.Controls) { yield return k; foreach (Control d in All(k)) yield return d; }
+    }
+
+    [Fact]
+    public void MainWindowShowsTallyStateOpenCompanyAndTheCountOnline()
+    {
+        SyncService s = Stands.Service(Stands.Tally(Stands.Sample()), 2);
+        using (MainForm f = new MainForm(s))
+        {
+            f.Show();
+            Assert.NotNull(Wait(f, c => c.Text.StartsWith("●"), t => t == "●  Tally connected  ·  company open in Tally:"));
+            Assert.NotNull(Wait(f, c => c.Text == "Sample Traders Pvt Ltd", t => true));
+            Assert.NotNull(Wait(f, c => c.Text.EndsWith(" companies"), t => t == "0 of 2 companies"));
+            Assert.NotNull(Wait(f, c => c.Text.StartsWith("Plan: "), t => t == "Plan: Free trial   ·   Choose a plan"));
+            f.ReallyClose = true;
+        }
+    }
+}
