@@ -83,7 +83,7 @@ namespace Zaltavio
         /// <summary>A flat button of the given colours and 96-dpi size.</summary>
         public static Button Btn(string text, Color back, Color fore, int w, int h)
         {
-            var b = new Button { Text = text, BackColor = back, ForeColor = fore, FlatStyle = FlatStyle.Flat, Size = new Size(w, h), Cursor = Cursors.Hand, UseMnemonic = false };
+            var b = new Button { Text = text, BackColor = back, ForeColor = fore, FlatStyle = FlatStyle.Flat, Size = new Size(w, h), Cursor = Cursors.Hand };
             b.FlatAppearance.BorderColor = back == Color.White ? Line : back;
             b.FlatAppearance.BorderSize = 1;
             return b;

@@ -33,9 +33,9 @@ namespace Stubs
 
     internal class StubResponse
     {
-        public int Status = 200;
-        public string Type = "text/plain; charset=utf-8";
-        public byte[] Body = new byte[0];
+        public int Status;
+        public string Type;
+        public byte[] Body;
         public StubResponse(int status, string type, string body) { Status = status; Type = type; Body = Encoding.UTF8.GetBytes(body); }
     }
 
