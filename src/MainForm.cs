@@ -310,8 +310,10 @@ namespace Zaltavio
         {
             if (MessageBox.Show(this, "Sign out of ZALTAVIO Online on this PC?\nYour companies stay online.", "ZALTAVIO Online", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // The server logout runs in the background, but the local token is cleared right away,
-            // so signing out works even when the service cannot be reached.
-            ThreadPool.QueueUserWorkItem(delegate { svc.Api.Logout(); });
+            // so signing out works even when the service cannot be reached; the logout carries a
+            // copy of the token it ends.
+            Api ending = new Api(new AppConfig { ApiBase = svc.Cfg.ApiBase, TokenEnc = svc.Cfg.TokenEnc });
+            ThreadPool.QueueUserWorkItem(delegate { ending.Logout(); });
             svc.Cfg.TokenEnc = ""; svc.Cfg.Save();
             this.Hide();
             // If the login dialog is cancelled, the whole app exits rather than leaving a

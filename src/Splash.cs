@@ -147,9 +147,9 @@ namespace Zaltavio
                 foreach (OnlineCompany oc in svc.Online)
                 {
                     // The URL is copied into a local variable so that each menu item's handler
-                    // keeps its own link.
+                    // keeps its own link; && shows the name's & as written, not as a mnemonic.
                     string url = oc.Url;
-                    copy.DropDownItems.Add(oc.Name, null, (o, e) =>
+                    copy.DropDownItems.Add(oc.Name.Replace("&", "&&"), null, (o, e) =>
                     {
                         try { Clipboard.SetText(url); } catch { }
                     });

@@ -21,9 +21,9 @@ public class EngineTests
         TallyCompany co = en.CurrentCompany(null);
         Assert.Equal("Sample Traders Pvt Ltd", co.Name);
         Assert.Equal("Yes", co.Current);
-        Assert.Equal("112", co.AltVch);
+        Assert.Equal("113", co.AltVch);
         SyncResult res = en.Sync(co, "the-key", false);
-        Assert.Equal(12, res.Vouchers);
+        Assert.Equal(13, res.Vouchers);
         Dictionary<string, object> data = Stands.Open(File.ReadAllText(res.ViewerPath), "the-key");
         Assert.Equal("Sample Traders Pvt Ltd", ((Dictionary<string, object>)data["head"])["company"]);
         Assert.Equal("20240525", ((Dictionary<string, object>)data["head"])["to"]);
@@ -52,7 +52,7 @@ public class EngineTests
         altered.Element("NARRATION").Value = "Rent for April, altered";
         altered.Element("ALTERID").Value = "200";
         XElement added = new XElement(vch.First(v => (string)v.Element("MASTERID") == "104"));
-        added.Element("MASTERID").Value = "113";
+        added.Element("MASTERID").Value = "114";
         added.Element("ALTERID").Value = "201";
         altered.Parent.Add(added);
         vch.First(v => (string)v.Element("MASTERID") == "103").Remove();
@@ -63,9 +63,9 @@ public class EngineTests
         Assert.Contains(log, l => l.StartsWith("Read 2 new or altered vouchers") && l.EndsWith("removed 1"));
         Assert.DoesNotContain(log, l => l.StartsWith("Read the masters"));
         Dictionary<string, object> opened = Stands.Open(File.ReadAllText(res.ViewerPath), "k");
-        Assert.Equal(12, res.Vouchers);
+        Assert.Equal(13, res.Vouchers);
         Assert.DoesNotContain(103L, Ids(opened));
-        Assert.Contains(113L, Ids(opened));
+        Assert.Contains(114L, Ids(opened));
         Assert.Contains(((ArrayList)opened["v"]).Cast<ArrayList>(), v => (string)v[6] == "Rent for April, altered");
 
         log.Clear();

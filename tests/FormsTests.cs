@@ -52,6 +52,22 @@ public class FormsTests
         Assert.Equal("secret12", AppConfig.Unprotect(cfg.Pref("key1").PasswordEnc));
         Assert.True(File.Exists(Path.Combine(AppConfig.Dir, "app.json")));
     }
+
+    [Fact]
+    public void TrayCopyLinkShowsEachCompanyAsWrittenAndCopiesItsLink()
+    {
+        SyncService s = new SyncService(new AppConfig());
+        s.Online.Add(new OnlineCompany { Name = "Gupta & Sons", Url = "http://127.0.0.1/v/g#k=1" });
+        using (Tray t = new Tray(s, () => null))
+        {
+            ContextMenuStrip menu = new ContextMenuStrip();
+            typeof(Tray).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(t, new object[] { menu });
+            ToolStripItem item = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Copy link").DropDownItems[0];
+            Assert.Equal("Gupta && Sons", item.Text);
+            item.PerformClick();
+            Assert.Equal("http://127.0.0.1/v/g#k=1", Clipboard.GetText());
+        }
+    }
 }
 
 public class MainFormTests

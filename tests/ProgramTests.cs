@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using Microsoft.Win32;
 using Xunit;
 using Zaltavio;
 
@@ -28,13 +29,22 @@ public class ProgramTests
     [Fact]
     public void StartWithWindowsWritesTheRunValueWithMinimized()
     {
-        Program.AutoStart = true;
+        const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        object before;
+        using (var k = Registry.CurrentUser.OpenSubKey(run)) before = k == null ? null : k.GetValue("ZALTAVIO Online");
         try
         {
-            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            Program.AutoStart = true;
+            using (var k = Registry.CurrentUser.OpenSubKey(run))
                 Assert.EndsWith("\" /minimized", (string)k.GetValue("ZALTAVIO Online"));
+            Program.AutoStart = false;
+            Assert.False(Program.AutoStart);
         }
-        finally { Program.AutoStart = false; }
-        Assert.False(Program.AutoStart);
+        finally
+        {
+            // The Run value that was there before, the user's own or none, is put back.
+            if (before != null) using (var k = Registry.CurrentUser.CreateSubKey(run)) k.SetValue("ZALTAVIO Online", before);
+            else Program.AutoStart = false;
+        }
     }
 }

@@ -27,7 +27,7 @@ public class ServiceTests
         int k = link.IndexOf("#k=");
         Assert.True(k > 0);
         Dictionary<string, object> data = Stands.Open(Stands.Get(link.Substring(0, k)), link.Substring(k + 3));
-        Assert.Equal(12, ((System.Collections.ArrayList)data["v"]).Count);
+        Assert.Equal(13, ((System.Collections.ArrayList)data["v"]).Count);
         Assert.Single(s.Online);
         Assert.Equal("2", s.Max.ToString());
         Stands.Upload(s, null);

@@ -13,6 +13,18 @@ using Xunit;
 using Zaltavio;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestFramework("Sandbox", "ZaltavioTests")]
+
+/// <summary>xunit's own framework, started after the settings folders point at the tests' own, so every test uses them whatever runs first.</summary>
+public class Sandbox : Xunit.Sdk.XunitTestFramework
+{
+    public Sandbox(Xunit.Abstractions.IMessageSink sink) : base(sink)
+    {
+        // AppConfig.Dir and LocalDir follow these under Mono, so the tests never touch the user's own.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Stands.Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Stands.Root, "data"));
+    }
+}
 
 /// <summary>The stand-ins on free ports, a settings folder of the tests' own, and reading a viewer back.</summary>
 public static class Stands
@@ -20,13 +32,6 @@ public static class Stands
     public const string Email = "demo@zaltavio.test", Password = "demo1234";
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "zaltavio-tests-" + Guid.NewGuid().ToString("N"));
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-
-    static Stands()
-    {
-        // AppConfig.Dir and LocalDir follow these under Mono, so the tests never touch the user's own.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-    }
 
     public static string NewDir() { string d = Path.Combine(Root, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 

@@ -69,10 +69,10 @@ public class ViewerTests : IDisposable
         TallyEngine en = new TallyEngine("localhost", Stands.Tally(data), Stands.NewDir(), SyncService.TemplatePath());
         string page = new Uri(en.Sync(en.CurrentCompany(null), "link-key-1", false).ViewerPath).AbsoluteUri;
 
-        // The closing balance of Sharma Electronics, from the sample data itself.
+        // The closing balance of Sharma Electronics, from the sample data itself; its optional voucher stays out.
         XElement co = XDocument.Load(data).Root.Elements("COMPANY").First();
         double close = TallyKit.Num((string)co.Elements("LEDGER").First(l => (string)l.Attribute("NAME") == "Sharma Electronics").Element("OPENINGBALANCE"));
-        foreach (XElement e in co.Descendants("ALLLEDGERENTRIES.LIST").Where(e => (string)e.Element("LEDGERNAME") == "Sharma Electronics"))
+        foreach (XElement e in co.Descendants("ALLLEDGERENTRIES.LIST").Where(e => (string)e.Element("LEDGERNAME") == "Sharma Electronics" && (string)e.Parent.Element("ISOPTIONAL") != "Yes"))
             close += TallyKit.Num((string)e.Element("AMOUNT"));
         string expected = TallyKit.Indian(Math.Abs(close)) + (close < 0 ? " Dr" : " Cr");
 
@@ -81,7 +81,10 @@ public class ViewerTests : IDisposable
 
         Call("POST", "/url", new { url = page });
         Assert.Equal("false", Wait("return String(document.getElementById('lock').hidden)"));
+        Assert.Equal("none", Wait("return getComputedStyle(document.getElementById('tabs')).display"));
         Wait("document.getElementById('pw').value='wrong';document.getElementById('pf').requestSubmit();return 'sent'");
         Assert.Equal("Wrong password. Please try again.", Wait("var t=document.getElementById('lockmsg').textContent;return t.startsWith('Opening')?'':t"));
+        Wait("document.getElementById('pw').value='link-key-1';document.getElementById('pf').requestSubmit();return 'sent'");
+        Assert.Equal("18-05-2024Sales Optional4Sharma Electronics2,950.00", Wait("var r=[...document.querySelectorAll('#day tr.row')].find(t=>t.textContent.includes('Optional'));return r?r.textContent:''"));
     }
 }
