@@ -123,8 +123,9 @@ namespace Zaltavio
                 catch (ApiException ex) { msg = ex.Message; }
                 catch (Exception ex) { msg = ex.Message; }
                 // Posts back to the form's thread. The button, cursor and error label are restored
-                // here on both the success and failure paths.
-                BeginInvoke(new Action(() =>
+                // here on both the success and failure paths. A dialog closed in the meantime has
+                // no handle, so BeginInvoke throws and the result is dropped.
+                try { BeginInvoke(new Action(() =>
                 {
                     UseWaitCursor = false;
                     go.Enabled = true;
@@ -146,7 +147,7 @@ namespace Zaltavio
                     svc.ReadPlan(data);
                     DialogResult = DialogResult.OK;
                     Close();
-                }));
+                })); } catch (InvalidOperationException) { }
             });
         }
     }

@@ -236,9 +236,9 @@ namespace Zaltavio
                     linkFor.Visible = copyLast.Visible = lastLink.Visible = true;
                 }
             }
-            // The list is cleared and rebuilt from svc.Online on every refresh; layout is
-            // suspended so the rows are not laid out one by one.
-            list.SuspendLayout(); list.Controls.Clear();
+            // The old rows are disposed and the list rebuilt from svc.Online on every refresh;
+            // layout is suspended so the rows are not laid out one by one.
+            list.SuspendLayout(); while (list.Controls.Count > 0) list.Controls[0].Dispose();
             // Example: 3 companies online with Max 5 shows "3 of 5 companies"; Max 1 uses the
             // singular.
             count.Text = svc.Online.Count + " of " + svc.Max + (svc.Max == 1 ? " company" : " companies");
@@ -291,6 +291,7 @@ namespace Zaltavio
                 ThreadPool.QueueUserWorkItem(delegate { try { svc.Remove(c.Key); } catch (Exception ex) { this.BeginInvoke(new Action(delegate { MessageBox.Show(this, ex.Message, "ZALTAVIO Online", MessageBoxButtons.OK, MessageBoxIcon.Error); })); } });
             });
             more.Click += delegate { menu.Show(more, new Point(0, more.Height)); };
+            p.Disposed += delegate { menu.Dispose(); };
             p.Controls.AddRange(new Control[] { name, info, copy, open, more });
             return p;
         }

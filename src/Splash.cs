@@ -27,11 +27,11 @@ namespace Zaltavio
             anim.Tick += (o, e) => { pos += 0.025f; if (pos > 1f) pos = -0.4f; Invalidate(); };
             anim.Start();
             Timer end = new Timer { Interval = ms };
-            // Both timers are stopped before closing so that neither one fires again on a closed
-            // form.
+            // Both timers are stopped before closing, by time or by click, so that neither one
+            // fires again on a closed form.
             end.Tick += (o, e) => { end.Stop(); anim.Stop(); Close(); };
             end.Start();
-            Click += (o, e) => Close();
+            Click += (o, e) => { end.Stop(); anim.Stop(); Close(); };
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -27,6 +27,32 @@ public class FormsTests
     }
 
     [Fact]
+    public void LoginClosedWhileTheServiceAnswersLeavesTheAppRunning()
+    {
+        // The test host swallows an exception on a pool thread, so the login runs in a process of
+        // its own, as the app does: the dialog is closed while its login is still on the wire.
+        const string run = @"using System; using System.Linq; using System.Net; using System.Net.Sockets; using System.Reflection; using System.Threading; using System.Windows.Forms; using Zaltavio;
+static class Run { static void Main() {
+  TcpListener l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+  LoginForm f = new LoginForm(new SyncService(new AppConfig { ApiBase = ""http://127.0.0.1:"" + ((IPEndPoint)l.LocalEndpoint).Port }));
+  f.Show();
+  TextBox[] boxes = f.Controls.OfType<TextBox>().ToArray(); boxes[0].Text = ""demo@zaltavio.test""; boxes[1].Text = ""demo1234"";
+  typeof(Button).GetMethod(""OnClick"", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f.Controls.OfType<Button>().First(b => b.Text == ""Log in""), new object[] { EventArgs.Empty });
+  Socket pending = l.Server.Accept(); f.Close(); f.Dispose(); pending.Close();
+  Thread.Sleep(1500); Console.Write(""running""); } }";
+        string dir = Stands.NewDir(), src = Path.Combine(dir, "run.cs"), exe = Path.Combine(dir, "run.exe"), bin = AppDomain.CurrentDomain.BaseDirectory;
+        File.WriteAllText(src, run);
+        Func<string, string, string> start = (file, args) =>
+        {
+            System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            si.EnvironmentVariables["MONO_PATH"] = bin;
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(si)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return p.ExitCode + " " + o; }
+        };
+        Assert.StartsWith("0", start("mcs", "-r:System.Windows.Forms -r:\"" + Path.Combine(bin, "ZALTAVIO-Tally-Online.exe") + "\" -out:\"" + exe + "\" \"" + src + "\""));
+        Assert.Equal("0 running", start("mono", "\"" + exe + "\""));
+    }
+
+    [Fact]
     public void SharingPasswordNeedsSixCharactersTypedTwice()
     {
         AppConfig cfg = new AppConfig();
@@ -100,6 +126,11 @@ public class MainFormTests
             Assert.NotNull(Wait(f, c => c.Text == "Sample Traders Pvt Ltd", t => true));
             Assert.NotNull(Wait(f, c => c.Text.EndsWith(" companies"), t => t == "0 of 2 companies"));
             Assert.NotNull(Wait(f, c => c.Text.StartsWith("Plan: "), t => t == "Plan: Free trial   ·   Choose a plan"));
+            // A refresh disposes the rows it replaces, so their window handles do not pile up.
+            Control row = All(f).First(c => c.Text.StartsWith("No companies online yet."));
+            s.RefreshOnline();
+            for (int i = 0; i < 100 && !row.IsDisposed; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+            Assert.True(row.IsDisposed);
             f.ReallyClose = true;
         }
     }
