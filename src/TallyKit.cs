@@ -280,22 +280,22 @@ public static class TallyKit
             i++;
             // An ID that fails to parse becomes 0. The voucher is then left out at the final store
             // step, but its AlterID still counts toward maxAlter.
-            long vmid; long.TryParse(v[1], out vmid);
-            long ta_; long.TryParse(v[2], out ta_);                     // Tally's own AlterID
-            if (ta_ > maxAlter) maxAlter = ta_;
+            long masterId; long.TryParse(v[1], out masterId);
+            long alterId; long.TryParse(v[2], out alterId);             // Tally's own AlterID
+            if (alterId > maxAlter) maxAlter = alterId;
 
             // Four voucher flags packed into one bitmask.
             int flags = (Bool(v[9]) ? 1 : 0) | (Bool(v[10]) ? 2 : 0) | (Bool(v[11]) ? 4 : 0)
                       | (Bool(v[12]) ? 8 : 0);
-            List<string> gn = new List<string>(); List<double> ga = new List<double>(); List<List<string[]>> bil = new List<List<string[]>>();
+            List<string> ledgers = new List<string>(); List<double> amounts = new List<double>(); List<List<string[]>> bills = new List<List<string[]>>();
             StringBuilder inv = new StringBuilder();
             while (i < rows.Count && rows[i][0] != "V")
             {
                 string[] r = rows[i];
                 // A bill leg before any ledger entry has no owner and is ignored. The bill list
-                // stays index-aligned with gn and ga, one list per ledger leg.
-                if (r[0] == "A") { gn.Add(r[1]); ga.Add(Signed(r[2], r[3], r[4])); bil.Add(new List<string[]>()); }
-                else if (r[0] == "B" && gn.Count > 0) bil[bil.Count - 1].Add(r);   // bill leg under the last ledger entry
+                // stays index-aligned with ledgers and amounts, one list per ledger leg.
+                if (r[0] == "A") { ledgers.Add(r[1]); amounts.Add(Signed(r[2], r[3], r[4])); bills.Add(new List<string[]>()); }
+                else if (r[0] == "B" && ledgers.Count > 0) bills[bills.Count - 1].Add(r);   // bill leg under the last ledger entry
                 else if (r[0] == "I")
                 {
                     // Inventory tuple layout: [item, three magnitudes from fields 2-4, flag,
@@ -309,39 +309,38 @@ public static class TallyKit
             }
             // When the legs do not net to zero, the last leg whose amount equals half the imbalance
             // carries the wrong sign - flip it, and its bill legs with it.
-            double tot0 = 0; foreach (double a in ga) tot0 += a;
-            bool[] flip = new bool[gn.Count];                 // tracks legs whose amount was negated
+            double total = 0; foreach (double a in amounts) total += a;
+            bool[] flip = new bool[ledgers.Count];            // tracks legs whose amount was negated
             // Worked example: legs +500 and +500 total 1000, and half of that is 500. The last leg
             // equal to 500 is flipped to -500, and the voucher then nets to 0. Only one leg is
             // ever flipped.
-            if (Math.Abs(tot0) > 0.005)
-                for (int li = gn.Count - 1; li >= 0; li--)
-                    if (Math.Abs(ga[li] - tot0 / 2) < 0.005 && Math.Abs(ga[li]) > 0.0001)
-                    { ga[li] = -ga[li]; flip[li] = true; break; }
-            StringBuilder edom = new StringBuilder();         // [ledger,amount,[bill legs under that party]]
-            for (int k = 0; k < gn.Count; k++)
+            if (Math.Abs(total) > 0.005)
+                for (int li = ledgers.Count - 1; li >= 0; li--)
+                    if (Math.Abs(amounts[li] - total / 2) < 0.005 && Math.Abs(amounts[li]) > 0.0001)
+                    { amounts[li] = -amounts[li]; flip[li] = true; break; }
+            StringBuilder legs = new StringBuilder();         // [ledger,amount,[bill legs under that party]]
+            for (int k = 0; k < ledgers.Count; k++)
             {
-                if (k > 0) edom.Append(",");
-                double la = ga[k];
-                edom.Append("[").Append(Js(gn[k])).Append(",").Append(NumStr(la)).Append(",[");
+                if (k > 0) legs.Append(",");
+                legs.Append("[").Append(Js(ledgers[k])).Append(",").Append(NumStr(amounts[k])).Append(",[");
                 bool bf = true;
                 // A bill leg gets its sign from its own debit flag. It is then negated again if
                 // its ledger leg was flipped above, so bills keep agreeing with their ledger
                 // amount.
-                foreach (string[] br in bil[k]) { double a = Signed(br[3], br[5], string.Empty); if (flip[k]) a = -a; if (!bf) edom.Append(","); bf = false; edom.Append("[").Append(Js(br[1])).Append(",").Append(Js(br[2])).Append(",").Append(NumStr(a)).Append(",").Append(Js(br[4])).Append("]"); }
-                edom.Append("]]");
+                foreach (string[] br in bills[k]) { double a = Signed(br[3], br[5], string.Empty); if (flip[k]) a = -a; if (!bf) legs.Append(","); bf = false; legs.Append("[").Append(Js(br[1])).Append(",").Append(Js(br[2])).Append(",").Append(NumStr(a)).Append(",").Append(Js(br[4])).Append("]"); }
+                legs.Append("]]");
             }
             StringBuilder vo = new StringBuilder();
             // Voucher tuple layout: [id, alterId, date, fields 4-8, flags, ledger legs,
             // inventory]. The voucher store reads the id back from the text between the "[" and
             // the first comma.
-            vo.Append("[").Append(vmid).Append(",").Append(ta_).Append(",").Append(Js(Date(v[3]))).Append(",")
+            vo.Append("[").Append(masterId).Append(",").Append(alterId).Append(",").Append(Js(Date(v[3]))).Append(",")
               .Append(Js(v[4])).Append(",").Append(Js(v[5])).Append(",").Append(Js(v[6])).Append(",")
               .Append(Js(v[7])).Append(",").Append(Js(v[8])).Append(",").Append(flags).Append(",")
-              .Append("[").Append(edom).Append("],[").Append(inv).Append("]]");
+              .Append("[").Append(legs).Append("],[").Append(inv).Append("]]");
             // A repeated ID overwrites the earlier fragment, so the last occurrence in the stream
             // wins.
-            if (vmid > 0) d[vmid] = vo.ToString();                  // key by Tally's own voucher id
+            if (masterId > 0) d[masterId] = vo.ToString();          // key by Tally's own voucher id
         }
         return d;
     }
