@@ -64,9 +64,9 @@ namespace Zaltavio
         /// <summary>
         /// Token and LoggedIn are left out of the JSON; only the encrypted TokenEnc is stored.
         /// </summary>
-        [System.Web.Script.Serialization.ScriptIgnore]
+        [ScriptIgnore]
         public string Token { get { return Unprotect(TokenEnc); } set { TokenEnc = Protect(value); } }
-        [System.Web.Script.Serialization.ScriptIgnore]
+        [ScriptIgnore]
         public bool LoggedIn { get { return !string.IsNullOrEmpty(Token); } }
 
         public CompanyPref Pref(string key)

@@ -20,7 +20,7 @@ namespace Zaltavio
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         static extern bool SetProcessDPIAware();
 
-        public static string ExePath { get { return System.Reflection.Assembly.GetExecutingAssembly().Location; } }
+        public static string ExePath { get { return Assembly.GetExecutingAssembly().Location; } }
 
         [STAThread]
         public static int Main(string[] args)
@@ -164,7 +164,7 @@ namespace Zaltavio
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(TdlPath(name)));
-                    using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+                    using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
                     using (var ms = new MemoryStream())
                     {
                         // With no embedded resource of that name the file is skipped; continue
@@ -201,7 +201,7 @@ namespace Zaltavio
                 {
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     svc.Start(null);                       // current company
-                    while (svc.Busy) System.Threading.Thread.Sleep(100);
+                    while (svc.Busy) Thread.Sleep(100);
                     Console.WriteLine("round " + round + ": " + svc.State + " in " + sw.ElapsedMilliseconds + " ms - " + svc.Message + " | " + svc.Link);
                     // Exit code 2 means a round did not end in "done"; the in-memory log is
                     // printed under the lock used by Log.

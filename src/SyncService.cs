@@ -53,7 +53,7 @@ namespace Zaltavio
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "viewer-template.html");
             using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("viewer-template.html"))
-            using (var ms = new System.IO.MemoryStream())
+            using (var ms = new MemoryStream())
             {
                 s.CopyTo(ms);
                 var bytes = ms.ToArray();

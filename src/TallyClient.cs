@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -21,10 +20,10 @@ namespace Zaltavio
             {
                 // Stable identity that survives renames: GUID first, name as fallback.
                 string basis = (string.IsNullOrEmpty(Guid) ? Name : Guid).Trim().ToLowerInvariant();
-                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var sha = SHA256.Create())
                 {
-                    byte[] h = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(basis));
-                    var sb = new System.Text.StringBuilder();
+                    byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(basis));
+                    var sb = new StringBuilder();
                     for (int i = 0; i < 16; i++) sb.Append(h[i].ToString("x2"));
                     return sb.ToString();
                 }

@@ -8,8 +8,6 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Windows.Forms;
 using System.Xml;
 using System.IO.Compression;
 
@@ -19,7 +17,7 @@ using System.IO.Compression;
 /// </summary>
 public static class TallyKit
 {
-    static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>
     /// Group 1 matches a self-closing tag such as &lt;F3/&gt;, and groups 2 and 3 match a paired
     /// tag and its text. The \2 backreference makes the closing tag match its own opening tag, so
@@ -637,7 +635,7 @@ public static class TallyKit
         {
             XmlElement c = ch as XmlElement; if (c == null) continue;
             string tag = c.Name;
-            if ((object)c == (object)a || (object)c == (object)b) continue;
+            if (c == a || c == b) continue;
             if (Skip.Contains(tag) || tag.StartsWith("UDF:") || tag.StartsWith("OLD") || tag.StartsWith("TEMP")) continue;
             bool hasKids = false; foreach (XmlNode cc in c.ChildNodes) if (cc is XmlElement) { hasKids = true; break; }
             if (tag == "LANGUAGENAME.LIST" || tag == "NAME.LIST")   // names after the first are aliases
@@ -892,12 +890,12 @@ public static class TallyKit
         string b64 = string.IsNullOrEmpty(password)
             ? Convert.ToBase64String(z, Base64FormattingOptions.None)
             : Encrypt(z, password);
-        string tpl = File.ReadAllText(templatePath, System.Text.Encoding.UTF8);
+        string tpl = File.ReadAllText(templatePath, Encoding.UTF8);
         // Only the first placeholder is replaced.
         int at = tpl.IndexOf("__TALLY_DATA__");
         if (at < 0) throw new Exception("__TALLY_DATA__ placeholder not found in viewer template");
         string final = tpl.Substring(0, at) + b64 + tpl.Substring(at + "__TALLY_DATA__".Length);
-        File.WriteAllText(outPath, final, new System.Text.UTF8Encoding(false));
+        File.WriteAllText(outPath, final, new UTF8Encoding(false));
         // The size returned is the size of the file on disk, in UTF-8 bytes.
         return new FileInfo(outPath).Length;
     }
