@@ -185,12 +185,12 @@ public static class TallyKit
         return s == "yes" || s == "true" || s == "1";
     }
 
+    private static readonly string[] Months = { "jan", "feb", "mar", "apr", "may", "jun", "jul", "aug", "sep", "oct", "nov", "dec" };
+
     /// <summary>
     /// Normalise any export date format to YYYYMMDD, so period filters can compare date strings.
     /// A value in none of the known shapes returns empty so the caller can flag it instead of guessing.
     /// </summary>
-    private static readonly string[] Months = { "jan", "feb", "mar", "apr", "may", "jun", "jul", "aug", "sep", "oct", "nov", "dec" };
-
     public static string Date(string s)
     {
         if (string.IsNullOrEmpty(s)) return string.Empty;
@@ -828,10 +828,10 @@ public static class TallyKit
         }
     }
 
-    /// <summary>AES-256-CBC encrypted payload for the browser viewer, keyed with PBKDF2-HMAC-SHA256.
-    /// Wire format is "ENC1.&lt;iter&gt;.&lt;salt&gt;.&lt;iv&gt;.&lt;ct&gt;".</summary>
     public const int Pbkdf2Iter = 150000;
 
+    /// <summary>AES-256-CBC encrypted payload for the browser viewer, keyed with PBKDF2-HMAC-SHA256.
+    /// Wire format is "ENC1.&lt;iter&gt;.&lt;salt&gt;.&lt;iv&gt;.&lt;ct&gt;".</summary>
     public static string Encrypt(byte[] data, string password)
     {
         RandomNumberGenerator rng = RandomNumberGenerator.Create();
