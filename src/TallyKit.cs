@@ -720,7 +720,7 @@ public static class TallyKit
         return sb.ToString();
     }
 
-    public static void TrustAllCertificates()
+    public static void TrustValidCertificatesOnly()
     {
         ServicePointManager.ServerCertificateValidationCallback =
             delegate(object s, X509Certificate c, X509Chain ch, SslPolicyErrors e) { return e == SslPolicyErrors.None; };
