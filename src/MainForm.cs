@@ -89,12 +89,12 @@ namespace Zaltavio
             FlowLayoutPanel row = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(18, 12, 10, 0), WrapContents = false, BackColor = Color.White };
             autostart = new CheckBox { Text = "Start with Windows", AutoSize = true, Checked = Program.AutoStart, ForeColor = Theme.Text, Margin = new Padding(0, 0, 18, 0) };
             autostart.CheckedChanged += delegate { Program.AutoStart = autostart.Checked; };
-            LinkLabel adon = Theme.Link("Add menu to Tally"); adon.LinkClicked += delegate { using (TdlForm f2 = new TdlForm()) f2.ShowDialog(this); };
+            LinkLabel addMenu = Theme.Link("Add menu to Tally"); addMenu.LinkClicked += delegate { using (TdlForm f2 = new TdlForm()) f2.ShowDialog(this); };
             LinkLabel acct = Theme.Link("Open my account"); acct.LinkClicked += delegate { Theme.Open(svc.Cfg.ApiBase + "/account/dashboard.php"); };
             LinkLabel help = Theme.Link("Help (WhatsApp)"); help.LinkClicked += delegate { Theme.Open("https://wa.me/15550100000?text=" + Uri.EscapeDataString("Hello ZALTAVIO, I need help with the ZALTAVIO app.")); };
-            foreach (Control c in new Control[] { adon, acct, help }) c.Margin = new Padding(0, 3, 18, 0);
+            foreach (Control c in new Control[] { addMenu, acct, help }) c.Margin = new Padding(0, 3, 18, 0);
             Label ver = new Label { Text = "v" + Api.Version, ForeColor = Theme.Mute, AutoSize = true, Margin = new Padding(0, 3, 0, 0) };
-            row.Controls.AddRange(new Control[] { autostart, adon, acct, help, ver });
+            row.Controls.AddRange(new Control[] { autostart, addMenu, acct, help, ver });
             foot.Controls.Add(row);
 
             Controls.Add(list); Controls.Add(listHead); Controls.Add(f); Controls.Add(foot); Controls.Add(head);
@@ -204,7 +204,7 @@ namespace Zaltavio
             }
         }
 
-        public void StartUpload() { if (!svc.Start(null)) return; }
+        public void StartUpload() { svc.Start(null); }
 
         void RefreshUi()
         {
