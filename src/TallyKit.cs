@@ -621,21 +621,21 @@ public static class TallyKit
     {
         // Nesting deeper than eight levels is silently cut off.
         if (depth > 8) return;
-        XmlElement a = null, b = null;                       // duty head + rate pair, shown as one row
+        XmlElement dutyHead = null, rate = null;         // duty head + rate pair, shown as one row
         foreach (XmlNode ch in el.ChildNodes)
         {
             XmlElement c = ch as XmlElement; if (c == null) continue;
-            if (c.Name == "GSTRATEDUTYHEAD") a = c;
-            if (c.Name == "GSTRATE") b = c;
+            if (c.Name == "GSTRATEDUTYHEAD") dutyHead = c;
+            if (c.Name == "GSTRATE") rate = c;
         }
         // The duty head and the rate are shown as one row, such as "IGST Rate" / "18%". Both
         // elements are then skipped in the loop below.
-        if (a != null && b != null && !Noise(b.InnerText)) outl.Add(new string[] {section, a.InnerText.Trim() + " Rate", b.InnerText.Trim() + "%"});
+        if (dutyHead != null && rate != null && !Noise(rate.InnerText)) outl.Add(new string[] {section, dutyHead.InnerText.Trim() + " Rate", rate.InnerText.Trim() + "%"});
         foreach (XmlNode ch in el.ChildNodes)
         {
             XmlElement c = ch as XmlElement; if (c == null) continue;
             string tag = c.Name;
-            if (c == a || c == b) continue;
+            if (c == dutyHead || c == rate) continue;
             if (Skip.Contains(tag) || tag.StartsWith("UDF:") || tag.StartsWith("OLD") || tag.StartsWith("TEMP")) continue;
             bool hasKids = false; foreach (XmlNode cc in c.ChildNodes) if (cc is XmlElement) { hasKids = true; break; }
             if (tag == "LANGUAGENAME.LIST" || tag == "NAME.LIST")   // names after the first are aliases
