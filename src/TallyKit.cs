@@ -805,13 +805,13 @@ public static class TallyKit
             int off = 0;
             for (int b = 1; b <= blocks; b++)
             {
-                byte[] sb = new byte[salt.Length + 4];
-                Buffer.BlockCopy(salt, 0, sb, 0, salt.Length);
+                byte[] saltBlock = new byte[salt.Length + 4];
+                Buffer.BlockCopy(salt, 0, saltBlock, 0, salt.Length);
                 // The block index is appended to the salt as a big-endian 32-bit counter starting
                 // at 1, as PBKDF2 requires.
-                sb[salt.Length] = (byte)(b >> 24); sb[salt.Length + 1] = (byte)(b >> 16);
-                sb[salt.Length + 2] = (byte)(b >> 8); sb[salt.Length + 3] = (byte)b;
-                byte[] u = h.ComputeHash(sb);
+                saltBlock[salt.Length] = (byte)(b >> 24); saltBlock[salt.Length + 1] = (byte)(b >> 16);
+                saltBlock[salt.Length + 2] = (byte)(b >> 8); saltBlock[salt.Length + 3] = (byte)b;
+                byte[] u = h.ComputeHash(saltBlock);
                 byte[] t = (byte[])u.Clone();
                 for (int i = 1; i < iter; i++)
                 {
@@ -887,14 +887,14 @@ public static class TallyKit
         }
         // The payload is always gzip data. With no password it is plain base64; with a password it
         // is the ENC1 string.
-        string b64 = string.IsNullOrEmpty(password)
+        string payload = string.IsNullOrEmpty(password)
             ? Convert.ToBase64String(z, Base64FormattingOptions.None)
             : Encrypt(z, password);
         string tpl = File.ReadAllText(templatePath, Encoding.UTF8);
         // Only the first placeholder is replaced.
         int at = tpl.IndexOf("__TALLY_DATA__");
         if (at < 0) throw new Exception("__TALLY_DATA__ placeholder not found in viewer template");
-        string final = tpl.Substring(0, at) + b64 + tpl.Substring(at + "__TALLY_DATA__".Length);
+        string final = tpl.Substring(0, at) + payload + tpl.Substring(at + "__TALLY_DATA__".Length);
         File.WriteAllText(outPath, final, new UTF8Encoding(false));
         // The size returned is the size of the file on disk, in UTF-8 bytes.
         return new FileInfo(outPath).Length;
